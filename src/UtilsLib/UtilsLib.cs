@@ -127,7 +127,7 @@ namespace UtilsLib
             configIniText = configIniText.Replace("\t", " ");
             configIniText = ReplaceAll(configIniText, " =", "=");
             configIniText = ReplaceAll(configIniText, "= ", "=");
-            configIniText += Environment.NewLine;
+            configIniText += "\r\n";
             configIniText = ReplaceAll(configIniText, "\r\n\r\n", "\r\n");
             configIniText = ReplaceAll(configIniText, " \r\n" ,"\r\n");
         }
@@ -173,36 +173,36 @@ namespace UtilsLib
 
                     PrepareConfigIni(ref configIniText);
 
-                    configIniText = "InstallDate=" + installDateString + Environment.NewLine + configIniText;
+                    configIniText = "InstallDate=" + installDateString + "\r\n" + configIniText;
 
                     if (!configIniText.Contains("CpsDir="))
-                        configIniText += "CpsDir=c:\\Evtetec\\EvtetecPaymentService" + Environment.NewLine;
+                        configIniText += "CpsDir=c:\\Evtetec\\EvtetecPaymentService" + "\r\n";
                     if (!configIniText.Contains("EcrDir="))
-                        configIniText += "EcrDir=C:\\Program Files (x86)\\Evtetec\\ECR" + Environment.NewLine;
+                        configIniText += "EcrDir=C:\\Program Files (x86)\\Evtetec\\ECR" + "\r\n";
                     if (!configIniText.Contains("UsbComPortNo="))
-                        configIniText += "UsbComPortNo=0" + Environment.NewLine;
+                        configIniText += "UsbComPortNo=0" + "\r\n";
                     if (!configIniText.Contains("WithEvtetecPaymentService="))
-                        configIniText += "WithEvtetecPaymentService=0" + Environment.NewLine;
+                        configIniText += "WithEvtetecPaymentService=0" + "\r\n";
                     if (!configIniText.Contains("LogArchiveDays="))
-                        configIniText += "LogArchiveDays=2" + Environment.NewLine;
+                        configIniText += "LogArchiveDays=2" + "\r\n";
                     if (!configIniText.Contains("LogEnable="))
-                        configIniText += "LogEnable=1" + Environment.NewLine;
+                        configIniText += "LogEnable=1" + "\r\n";
                     if (!configIniText.Contains("IpPort="))
-                        configIniText += "IpPort=6900" + Environment.NewLine;
+                        configIniText += "IpPort=6900" + "\r\n";
                     if (!configIniText.Contains("CompanionId="))
-                        configIniText += "CompanionId=Not Selected" + Environment.NewLine;
+                        configIniText += "CompanionId=Not Selected" + "\r\n";
                     if (!configIniText.Contains("IpAddress="))
-                        configIniText += "IpAddress=127.0.0.1" + Environment.NewLine;
+                        configIniText += "IpAddress=127.0.0.1" + "\r\n";
                     if (!configIniText.Contains("TimeoutSocket="))
-                        configIniText += "TimeoutSocket=60" + Environment.NewLine;
+                        configIniText += "TimeoutSocket=60" + "\r\n";
                     if (!configIniText.Contains("WithCardoService="))
-                        configIniText += "WithCardoService=1" + Environment.NewLine;
+                        configIniText += "WithCardoService=1" + "\r\n";
                     if (!configIniText.Contains("Monitor="))
-                        configIniText += "Monitor=0" + Environment.NewLine;
+                        configIniText += "Monitor=0" + "\r\n";
                     if (!configIniText.Contains("IdleSwipe="))
-                        configIniText += "IdleSwipe=0" + Environment.NewLine;
+                        configIniText += "IdleSwipe=0" + "\r\n";
                     if (!configIniText.Contains("HttpPort="))
-                        configIniText += "HttpPort=80" + Environment.NewLine;
+                        configIniText += "HttpPort=80" + "\r\n";
 
                     if (configIniText.Contains("HttpAddress="))
                     {
@@ -213,11 +213,11 @@ namespace UtilsLib
 
                         configIniText = configIniText.Replace("HttpAddress=" + httpAddress, "HttpAddress=" + newHttpAddress);
                     }
-                    else configIniText += "HttpAddress=0" + Environment.NewLine;
+                    else configIniText += "HttpAddress=0" + "\r\n";
 
-                    configIniText += "TerminalId=" + foundTerminalId + Environment.NewLine;
+                    configIniText += "TerminalId=" + foundTerminalId + "\r\n";
                     var newMonitorStatus = configIniText.Contains("Monitor=1") ? "1" : "0";
-                    configIniText += "TranStepsAddress=" + newMonitorStatus + Environment.NewLine;
+                    configIniText += "TranStepsAddress=" + newMonitorStatus + "\r\n";
 
                     try {
                         File.WriteAllText(dstConfigIni, configIniText);
