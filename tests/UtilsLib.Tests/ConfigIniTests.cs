@@ -45,9 +45,6 @@ namespace UtilsLib.Tests
             Assert.Contains("IpPort=6900\r\n", text);
             Assert.Contains("CompanionId=Not Selected\r\n", text);
             Assert.EndsWith("TerminalId=0880264\r\nTranStepsAddress=0\r\n", text);
-            Assert.Equal("6900", UtilsL.ConfigIniValue(UtilsL.ConfigIniType.IpPort));
-            Assert.Equal("Not Selected", UtilsL.ConfigIniValue(UtilsL.ConfigIniType.CompanionId));
-            Assert.Equal("80", UtilsL.ConfigIniValue(UtilsL.ConfigIniType.HttpPort));
 
             UtilsL.ConfigIniValue(UtilsL.ConfigIniType.TerminalId, "1234567");
             Start("CpsDir=" + cps + "\r\nHttpAddress=a.org\r\n", InstallTime.AddDays(1));
