@@ -206,10 +206,10 @@ namespace UtilsLib
 
                     if (configIniText.Contains("HttpAddress="))
                     {
-                        var httpAddress = GetStringBetweenTwoStrings(configIniText, "HttpAddress=", "\r").ToLower();
-                        var newHttpAddress = httpAddress;
+                        var httpAddress = GetStringBetweenTwoStrings(configIniText, "HttpAddress=", "\r");
+                        var newHttpAddress = httpAddress.ToLower();
                         if (httpAddress.Length < 7) newHttpAddress = "0";
-                        else if (!httpAddress.Contains("http://")) newHttpAddress = "http://" + httpAddress;
+                        else if (!newHttpAddress.Contains("http://")) newHttpAddress = "http://" + newHttpAddress;
 
                         configIniText = configIniText.Replace("HttpAddress=" + httpAddress, "HttpAddress=" + newHttpAddress);
                     }

@@ -36,7 +36,7 @@ namespace UtilsLib.Tests
         [Fact]
         public void FirstRunInstallsAndLaterStartsRedoItOnlyForANewDate()
         {
-            Start("CpsDir = " + cps + "\r\nUsbComPortNo =\t4\r\n\r\nHttpAddress=example.org\r\n", InstallTime);
+            Start("CpsDir = " + cps + "\r\nUsbComPortNo =\t4\r\n\r\nHttpAddress=Example.Org\r\n", InstallTime);
 
             Assert.Equal("0880264", UtilsL.ConfigIniValue(UtilsL.ConfigIniType.TerminalId));
             var text = File.ReadAllText(userIni);
