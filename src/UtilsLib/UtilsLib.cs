@@ -209,7 +209,7 @@ namespace UtilsLib
                         var httpAddress = GetStringBetweenTwoStrings(configIniText, "HttpAddress=", "\r");
                         var newHttpAddress = httpAddress.ToLower();
                         if (httpAddress.Length < 7) newHttpAddress = "0";
-                        else if (!newHttpAddress.Contains("http://")) newHttpAddress = "http://" + newHttpAddress;
+                        else if (!newHttpAddress.Contains("://")) newHttpAddress = "http://" + newHttpAddress;
 
                         configIniText = configIniText.Replace("HttpAddress=" + httpAddress, "HttpAddress=" + newHttpAddress);
                     }

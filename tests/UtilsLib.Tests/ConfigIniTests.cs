@@ -61,7 +61,7 @@ namespace UtilsLib.Tests
         public void ReadingFallsBackPerKey()
         {
             var ecr = Path.Combine(root, "ecr");
-            Start("CpsDir=" + cps + "\r\nEcrDir=" + ecr + "\r\nWithEvtetecPaymentService=2\r\nIpAddress=localhost\r\nLogArchiveDays=0\r\n", InstallTime);
+            Start("CpsDir=" + cps + "\r\nEcrDir=" + ecr + "\r\nWithEvtetecPaymentService=2\r\nIpAddress=localhost\r\nLogArchiveDays=0\r\nHttpAddress=https://a.org\r\n", InstallTime);
 
             Assert.Equal(Path.Combine(cps, "Log"), UtilsL.ConfigIniValue(UtilsL.ConfigIniType.CpsDir, "Log"));
             Assert.Equal(ecr + ". Not found!", UtilsL.ConfigIniValue(UtilsL.ConfigIniType.EcrPath));
@@ -71,6 +71,7 @@ namespace UtilsLib.Tests
             Assert.Equal("1", UtilsL.ConfigIniValue(UtilsL.ConfigIniType.WithEvtetecPaymentService));
             Assert.Equal("127.0.0.1", UtilsL.ConfigIniValue(UtilsL.ConfigIniType.IpAddress));
             Assert.Equal("1", UtilsL.ConfigIniValue(UtilsL.ConfigIniType.LogArchiveDays));
+            Assert.Equal("https://a.org", UtilsL.ConfigIniValue(UtilsL.ConfigIniType.HttpAddress));
         }
 
         [Fact]
