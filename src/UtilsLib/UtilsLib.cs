@@ -380,7 +380,8 @@ namespace UtilsLib
             }
             catch
             {
-                // ignored
+                if (configIniText == "") //CONFIG.INI missing or unreadable: no setting, only the data directory
+                    result = type == ConfigIniType.ProgramData ? Path.Combine(result, suffix.Trim()) : "0";
             }
 
             return result;

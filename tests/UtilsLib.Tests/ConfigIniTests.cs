@@ -72,6 +72,10 @@ namespace UtilsLib.Tests
             Assert.Equal("127.0.0.1", UtilsL.ConfigIniValue(UtilsL.ConfigIniType.IpAddress));
             Assert.Equal("1", UtilsL.ConfigIniValue(UtilsL.ConfigIniType.LogArchiveDays));
             Assert.Equal("https://a.org", UtilsL.ConfigIniValue(UtilsL.ConfigIniType.HttpAddress));
+
+            File.Delete(userIni);
+            Assert.Equal("0", UtilsL.ConfigIniValue(UtilsL.ConfigIniType.IpPort));
+            Assert.Equal(Path.Combine(dataDir, "Log"), UtilsL.ConfigIniValue(UtilsL.ConfigIniType.ProgramData, "Log"));
         }
 
         [Fact]
