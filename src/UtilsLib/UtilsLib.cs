@@ -425,7 +425,7 @@ namespace UtilsLib
 
                 int val;
                 if (!int.TryParse(section, out val)) return false;
-                if (val > 255) return false;
+                if (val < 0 || val > 255) return false;
             }
             return true;
         }
