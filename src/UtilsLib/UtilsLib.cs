@@ -155,17 +155,17 @@ namespace UtilsLib
                 var dstConfigIni = Path.Combine(result, "CONFIG.INI");
                 var installDate = File.GetLastWriteTime(srcConfigIni);
                 var installDateString = installDate.ToLongDateString() + " " + installDate.ToShortTimeString();
-                var foundInstallTerminalId = !File.Exists(dstConfigIni);
+                var installNeeded = !File.Exists(dstConfigIni);
                 var foundTerminalId = "0880264";
-                if (!foundInstallTerminalId)
+                if (!installNeeded)
                 {
                     configIniText = File.ReadAllText(dstConfigIni);
                     foundTerminalId = GetStringBetweenTwoStrings(configIniText, "TerminalId=", "\r");
                     var foundInstallDateString = GetStringBetweenTwoStrings(configIniText, "InstallDate=", "\r");
-                    foundInstallTerminalId = foundInstallDateString != installDateString;
+                    installNeeded = foundInstallDateString != installDateString;
                 }
 
-                if (foundInstallTerminalId)
+                if (installNeeded)
                 {
                     MoveCopyFile(srcConfigIni, dstConfigIni); // Copy 'CONFIG.INI' from all users data directory to local data directory
                     if (File.Exists(dstConfigIni)) //Always true after being copied only
