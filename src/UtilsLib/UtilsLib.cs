@@ -323,14 +323,14 @@ namespace UtilsLib
                         break;
                     case ConfigIniType.Monitor:
                         var cpsDir = GetStringBetweenTwoStrings(configIniText, "CpsDir=", "\r");
-                        cpsDir = Path.Combine(cpsDir, "Rba.exe");
-                        var cpsDir_ = cpsDir + "_";
+                        var rbaExe = Path.Combine(cpsDir, "Rba.exe");
+                        var disabledRbaExe = rbaExe + "_";
                         result = GetStringBetweenTwoStrings(configIniText, "Monitor=", "\r");
                         if (suffix != "" && result != suffix)
                         {
                             File.WriteAllText(configIniPath, configIniText.Replace("Monitor=" + result, "Monitor=" + suffix));
                             if(suffix == "1")
-                                MoveCopyFile(cpsDir_, cpsDir, false);
+                                MoveCopyFile(disabledRbaExe, rbaExe, false);
                             result = suffix;
                         }
                         else
@@ -338,7 +338,7 @@ namespace UtilsLib
                             if (result == "") result = "0";
                         }
                         if (result == "0")
-                            MoveCopyFile(cpsDir, cpsDir_, false);
+                            MoveCopyFile(rbaExe, disabledRbaExe, false);
                         break;
                     case ConfigIniType.TranStepsAddress:
                         result = GetStringBetweenTwoStrings(configIniText, "Monitor=", "\r");
